@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
@@ -103,8 +104,9 @@ namespace ZalmeDex.Tests
         public void FilterWithoutTwoCharacterEntryKeepsEveryRecord(string filter)
         {
             Records("0B31", "K1", "O1abc\r\nO2def\r\n");
-            var args = new[] { "rt-fetch", "0B31", "K1", Out("all.txt") };
-            var r = filter == null ? Run(args) : Run(args[0], args[1], args[2], args[3], filter);
+            var args = new List<string> { "rt-fetch", "0B31", "K1", Out("all.txt") };
+            if (filter != null) args.Add(filter);
+            var r = Run(args.ToArray());
             Assert.Contains("|Written=2", r.Out);
             Assert.Equal("O1abc\r\nO2def\r\n", Written("all.txt"));
         }
