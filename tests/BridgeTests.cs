@@ -67,10 +67,11 @@ namespace ZalmeDex.Tests
         public void RtFetchWritesFilteredRecords()
         {
             Records("0B31", "K1", "O1abc\r\no2def\r\nO3ghi\r\nABC\r\n");
+            Records("0B31", "K1.2", "O2jkl\r\n");
             var r = Run("rt-fetch", "0B31", "K1", Out("odds.txt"), "o1, O2,ABC", "MYSID");
             Assert.Equal(0, r.Code);
-            Assert.Equal("RT_BEGIN|Spec=0B31|Key=K1\nPROG|RTOpen|Spec=0B31|Key=K1|RC=0\nOK|Spec=0B31|Key=K1|Written=2\n", r.Out);
-            Assert.Equal("O1abc\r\no2def\r\n", Written("odds.txt"));
+            Assert.Equal("RT_BEGIN|Spec=0B31|Key=K1\nPROG|RTOpen|Spec=0B31|Key=K1|RC=0\nOK|Spec=0B31|Key=K1|Written=3\n", r.Out);
+            Assert.Equal("O1abc\r\no2def\r\nO2jkl\r\n", Written("odds.txt"));
         }
 
         [Fact]

@@ -1,7 +1,8 @@
 // Stand-in for the JV-Link COM library (JVDTLabLib), which is Windows-only and fed by a paid
 // data service. Only the members OddsJvBridge calls are here. Records come from the file
 // <Spec>_<Key>.txt in the folder named by JVLINK_STUB_DIR (the current folder when unset),
-// one record a line; the settings dialog is not drawn.
+// one record a line; data that spans more files goes on in <Spec>_<Key>.2.txt, .3.txt and so
+// on. The settings dialog is not drawn.
 using System;
 using System.IO;
 
@@ -19,13 +20,17 @@ namespace JVDTLabLib
 
     public class JVLinkClass : IJVLink
     {
-        // -1 is "no data"; the other failures use codes the caller treats as errors.
+        // -1 is "no data" when opening and a switch to the next file when reading; the other
+        // failures use codes the caller treats as errors.
         const int NoData = -1;
+        const int FileSwitch = -1;
         const int BadArgument = -100;
         const int NotInitialised = -101;
 
         bool initialised;
         FileStream file;
+        string basePath;
+        int part;
 
         public string m_JVLinkVersion
         {
@@ -48,13 +53,15 @@ namespace JVDTLabLib
         {
             if (string.IsNullOrWhiteSpace(dataSpec) || string.IsNullOrWhiteSpace(key)) return BadArgument;
             var dir = Environment.GetEnvironmentVariable("JVLINK_STUB_DIR");
-            var path = Path.Combine(string.IsNullOrEmpty(dir) ? "." : dir, dataSpec + "_" + key + ".txt");
-            if (!File.Exists(path)) return NoData;
-            file = File.OpenRead(path);
+            basePath = Path.Combine(string.IsNullOrEmpty(dir) ? "." : dir, dataSpec + "_" + key);
+            if (!File.Exists(basePath + ".txt")) return NoData;
+            file = File.OpenRead(basePath + ".txt");
+            part = 1;
             return 0;
         }
 
-        // Hands back the next line, its line break included, as it stands in the file.
+        // Hands back the next line, its line break included, as it stands in the file. At the end
+        // of a file it opens the next part and reports the switch; 0 means all is read.
         public int JVGets(ref object buff, int size, ref string fileName)
         {
             var line = new MemoryStream();
@@ -63,6 +70,14 @@ namespace JVDTLabLib
             {
                 line.WriteByte((byte)b);
                 if (b == 10) break;
+            }
+            var next = basePath + "." + (part + 1) + ".txt";
+            if (line.Length == 0 && File.Exists(next))
+            {
+                file.Dispose();
+                file = File.OpenRead(next);
+                part++;
+                return FileSwitch;
             }
             buff = line.ToArray();
             fileName = Path.GetFileName(file.Name);
